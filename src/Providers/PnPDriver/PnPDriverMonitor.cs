@@ -1,0 +1,254 @@
+/*
+ * Turns device add and remove events from the monitor into driver records and passes each one to
+ * PnPDriverCommon.SaveRTEntry. AfterSubscribe saves a baseline and creates the list of records
+ * detected during this run, so it must run before any message arrives. A removal looks the device
+ * up first in that list, then in the baseline, and takes it out of whichever holds it. Timed
+ * events and completion write the baseline together with the detected records as the new baseline,
+ * then empty the list.
+ */
+using System;
+using System.Collections.Generic;
+using System.Management;
+using IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
+using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
+using IXVEVO.TouchpointAnalyticsClient.Commons.MonitorModels;
+using IXVEVO.TouchpointAnalyticsClient.DataClasses.PnPDriver;
+using IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
+{
+    public sealed class PnPDriverMonitor : Subscriber
+    {
+        /// <summary>
+        /// Holds the records detected since the last baseline save. It stays null until
+        /// AfterSubscribe runs, and the other methods depend on it.
+        /// </summary>
+        private List<PnPDriverDataClass> _captured;
+        private static readonly ILog LOG = LogManager.GetLogger(typeof(PnPDriverMonitor));
+        public override string Name => PnPDriverCommon.Name;
+        public override Type DataClassType => typeof(PnPDriverDataClass);
+        public override Type MonitorModel => typeof(PnPEntityModel);
+        public override void AfterSubscribe()
+        {
+            try
+            {
+                PnPDriverCommon.SaveBaseLine();
+                _captured = new List<PnPDriverDataClass>();
+            }
+            catch (Exception ex)
+            {
+                // The failure is logged and rethrown with only the original message, so the
+                // original exception is not attached to the new one.
+                var msg = "error getting base line " + ex.Message;
+                LOG.Warn(msg);
+                throw new Exception(msg);
+            }
+        }
+        public override void ProcessMessage(MonitorModel monitorMessage)
+        {
+            PnPEntityModel model;
+            // Anything that is not a PnPEntityModel, null included, is logged and ignored.
+            switch (monitorMessage)
+            {
+                // cast
+                case PnPEntityModel entityModel:
+                    model = entityModel;
+                    break;
+                default:
+                    LOG.Debug("[" + monitorMessage?.GetType()?.Name + "] is not type of [" + typeof(PnPEntityModel).Name + "]. Skip ProcessMessage...!!");
+                    return;
+            }
+
+            // A non-null Message carries the device object and marks an add or remove event. A
+            // null Message with event type "timetriggered" asks for a baseline refresh instead.
+            if (model.Message != null)
+            {
+                PnPDriverDataClass dataClass = GetDriverDataClass(model);
+                LOG.Info($"Got driver [{dataClass != null}]");
+                PnPDriverCommon.SaveRTEntry(dataClass);
+            }
+            // Case 2
+            else if ("timetriggered" == model.EventType)
+            {
+                UpdateSnapshot();
+            }
+            else
+            {
+                LOG.Info("Unabale to procees received message");
+            }
+        }
+        public override void OnCompleted()
+        {
+            UpdateSnapshot(true);
+            base.OnCompleted();
+        }
+        private void UpdateSnapshot(bool forced = false)
+        {
+            try
+            {
+                bool snapshotDirty = PnPDriverCommon.IsSnapshotDirty;
+                LOG.Info($"refreshing file {snapshotDirty}");
+                // forced comes from OnCompleted, so the final refresh writes even when the
+                // snapshot is not marked dirty.
+                if (forced | snapshotDirty)
+                {
+                    // For example, a baseline of 40 records and 2 devices detected this run are
+                    // saved as a 42-record baseline. The list is cleared only after the save
+                    // succeeds, so a failed save keeps the records for the next attempt.
+                    var realtimeEvents = new List<PnPDriverDataClass>();
+                    realtimeEvents.AddRange(PnPDriverCommon.BASELINE);
+                    realtimeEvents.AddRange(_captured);
+                    PnPDriverCommon.SaveBaseLine(realtimeEvents);
+
+                    _captured.Clear();
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are logged and not rethrown, so a failed refresh does not stop message
+                // processing.
+                LOG.Warn("Exception [" + ex.Message + "] updating snapshot");
+            }
+        }
+        public PnPDriverDataClass GetDriverDataClass(PnPEntityModel model)
+        {
+            var deviceId = model.Message.GetPropertyValue("DeviceId").ToString();
+            LOG.Debug("[" + Name + "] case " + model.EventType + " for " + deviceId);
+            PnPDriverDataClass dataClass = null;
+            // An empty device id yields null, and nothing is recorded.
+            if (!string.IsNullOrEmpty(deviceId))
+            {
+                //1 - Detected
+                if (model.EventType == "detected")
+                {
+                    dataClass = this.GetDriverFromProperties(model.Message, deviceId);
+                }
+                //2 - Removed
+                else
+                {
+                    dataClass = this.GetDriverFromPool(deviceId);
+                }
+
+                // The record is stamped with the event's time and type. Only detected records
+                // enter _captured, so a removed device is not kept for the next baseline.
+                if (dataClass != null)
+                {
+                    dataClass.DateTime = model.EventTime;
+                    dataClass.Detected = model.EventType;
+
+                    if (model.EventType == "detected")
+                        _captured.Add(dataClass);
+                }
+                else
+                {
+                    LOG.Info("Not Found [" + deviceId + "] case " + model.EventType);
+                }
+            }
+            LOG.Debug($"Returning Success={dataClass != null}");
+            return dataClass;
+        }
+        private PnPDriverDataClass GetDriverFromPool(string deviceId)
+        {
+            // FindLast picks the most recent entry when a device was detected more than once this
+            // run.
+            var driver = _captured.FindLast(csv => csv.ID == deviceId);
+
+            if (driver != null)
+            {
+                _captured.Remove(driver);
+                LOG.Debug("Found in csv");
+            }
+            else
+            {
+                //2.3.1 - Search the copy of snapshot for item removed 
+                driver = PnPDriverCommon.BASELINE.Find(bl => bl.ID == deviceId);
+                if (driver != null)
+                {
+                    LOG.Debug("Found from snapshot");
+                    PnPDriverCommon.BASELINE.Remove(driver);
+                }
+            }
+            LOG.Info($"Found success [{driver != null}]");
+            return driver;
+        }
+        private PnPDriverDataClass GetDriverFromProperties(ManagementBaseObject entity, string deviceId)
+        {
+            var propsDict = new Dictionary<string, object>();
+
+            //2.1.1 - ManagementBaseObject to Dictionary
+            foreach (string p in PnPDriverCommon.Properties)
+            {
+                var tmpDict = PnPMonitorHelper.GetDeviceProperties(entity, p);
+                if (tmpDict != null && tmpDict.Count > 0)
+                {
+                    propsDict.Add(p, tmpDict[p]);
+                }
+            }
+
+            LOG.Info("Getting properties ...");
+
+            //2.1.2 - Transform proper values from dictionary
+            if (propsDict != null && propsDict.Count > 0)
+            {
+                var driver = new PnPDriverDataClass()
+                {
+                    Description = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DeviceDesc") as string,
+                    DeviceID = deviceId,
+                    ProviderName = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverProvider") as string,
+                    Version = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverVersion") as string,
+                    DeviceClass = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_Class") as string,
+                    HardwareID = (this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_HardwareIds") as string).ToUpper(),
+                    DriverDate = ManagementDateTimeConverter.ToDateTime(this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverDate") as string),
+                    DriverINF = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverInfPath") as string
+                };
+
+                LOG.Debug("Succeess");
+                return driver;
+            }
+
+            LOG.Info("Failure");
+            return null;
+        }
+        /// <summary>
+        /// A missing key returns an empty string. A key outside the listed names also returns an
+        /// empty string, because no case sets result.
+        /// </summary>
+        private string GetPropertyOrDefault(Dictionary<string, object> properties, string key)
+        {
+            string result = string.Empty;
+            if (properties.ContainsKey(key))
+            {
+                object v = properties[key];
+
+                switch (key)
+                {
+                    case "DEVPKEY_Device_DeviceDesc":
+                    case "DEVPKEY_Device_DriverProvider":
+                    case "DEVPKEY_Device_DriverVersion":
+                    case "DEVPKEY_Device_DriverInfPath":
+                    case "DEVPKEY_Device_DriverDate":
+                        result = v.ToString() ?? string.Empty;
+                        break;
+                    // The device class is upper-cased; the other text properties are passed
+                    // through unchanged.
+                    case "DEVPKEY_Device_Class":
+                        result = v.ToString()?.ToUpper() ?? string.Empty;
+                        break;
+                    case "DEVPKEY_Device_HardwareIds":
+                        // Hardware ids go through PnPMonitorHelper.GetDeviceHardwareId with false
+                        // and are not converted with ToString.
+                        result = PnPMonitorHelper.GetDeviceHardwareId(v, false);
+                        break;
+                }
+            }
+            LOG.Debug("got [" + key + "," + result + "]");
+            return result;
+        }
+        public override void DeleteSnapshotOnTaskCancel()
+        {
+            // When the task is cancelled, the stored baseline file is deleted.
+            PnPDriverCommon._filehelper.DeleteBaseLine();
+        }
+    }
+}
