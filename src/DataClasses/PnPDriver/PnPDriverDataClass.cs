@@ -98,7 +98,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.PnPDriver
             // share the seven hashed fields.
             unchecked
             {
-                var hashCode = Detected.GetHashCode();
+                var hashCode = Detected != null ? Detected.GetHashCode() : 0;
                 hashCode = (hashCode * 397) ^ (Description != null ? Description.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (DeviceID != null ? DeviceID.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (ProviderName != null ? ProviderName.GetHashCode() : 0);

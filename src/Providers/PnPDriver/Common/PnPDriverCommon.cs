@@ -15,7 +15,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
     {
         public static string Name = "PnPDriver";
         private static readonly ILog LOG = LogManager.GetLogger(typeof(PnPDriverCommon));
-        private static PnPMonitorHelper _filehelper = new PnPMonitorHelper(Name);
+        internal static PnPMonitorHelper _filehelper = new PnPMonitorHelper(Name);
 
         private static string _hash;
         private static List<PnPDriverDataClass> _baseline = new List<PnPDriverDataClass>();

@@ -1,0 +1,12 @@
+/*
+ * Receives the records that a provider collects.
+ */
+using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces
+{
+    public interface IDataClassCollector
+    {
+        void Collect(DataClass dataClass);
+    }
+}
