@@ -37,6 +37,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         }
 
         [Fact]
+        public void ADetectedDeviceWithoutADriverDateIsStillRecorded()
+        {
+            WriteWmi(new object[0], Entity("N", null));
+            _monitor.Subscribe(_source);
+
+            Publish("detected", "N");
+
+            Assert.Equal(new[] { "detected N" }, Describe(ReadEntries()));
+            Assert.Equal(DateTime.MinValue, ReadEntries()[0].DriverDate);
+        }
+
+        [Fact]
         public void DriversGoneSinceTheLastBaselineAreStoredAsMissing()
         {
             WriteWmi(new object[] { Driver("A"), Driver("B") });

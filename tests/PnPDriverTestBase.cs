@@ -61,7 +61,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             };
         }
 
-        protected static object Entity(string deviceId)
+        protected static object Entity(string deviceId, string driverDate = "20210102030405.000000+000")
         {
             return new
             {
@@ -70,7 +70,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 {
                     ["DEVPKEY_Device_DeviceDesc"] = "Device " + deviceId, ["DEVPKEY_Device_DriverProvider"] = "Contoso",
                     ["DEVPKEY_Device_DriverVersion"] = "2.0.0.1", ["DEVPKEY_Device_Class"] = "Usb",
-                    ["DEVPKEY_Device_HardwareIds"] = new[] { "hw_" + deviceId, "hw" }, ["DEVPKEY_Device_DriverDate"] = "20210102030405.000000+000",
+                    ["DEVPKEY_Device_HardwareIds"] = new[] { "hw_" + deviceId, "hw" }, ["DEVPKEY_Device_DriverDate"] = driverDate,
                     ["DEVPKEY_Device_DriverInfPath"] = "oem2.inf"
                 }
             };

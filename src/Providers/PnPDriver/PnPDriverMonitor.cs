@@ -191,6 +191,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
             //2.1.2 - Transform proper values from dictionary
             if (propsDict != null && propsDict.Count > 0)
             {
+                var driverDate = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverDate");
                 var driver = new PnPDriverDataClass()
                 {
                     Description = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DeviceDesc") as string,
@@ -199,7 +200,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
                     Version = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverVersion") as string,
                     DeviceClass = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_Class") as string,
                     HardwareID = (this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_HardwareIds") as string).ToUpper(),
-                    DriverDate = ManagementDateTimeConverter.ToDateTime(this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverDate") as string),
+                    DriverDate = string.IsNullOrEmpty(driverDate) ? DateTime.MinValue : ManagementDateTimeConverter.ToDateTime(driverDate),
                     DriverINF = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverInfPath") as string
                 };
 

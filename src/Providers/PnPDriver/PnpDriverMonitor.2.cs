@@ -222,7 +222,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
                 driver.DeviceClass = GetPropertyOrDefault(properties, "DEVPKEY_Device_Class");
                 // Missing values come back as an empty string, so ToUpper never sees null here.
                 driver.HardwareID = GetPropertyOrDefault(properties, "DEVPKEY_Device_HardwareIds").ToUpper();
-                driver.DriverDate = ManagementDateTimeConverter.ToDateTime(GetPropertyOrDefault(properties, "DEVPKEY_Device_DriverDate"));
+                string driverDate = GetPropertyOrDefault(properties, "DEVPKEY_Device_DriverDate");
+                driver.DriverDate = string.IsNullOrEmpty(driverDate) ? DateTime.MinValue : ManagementDateTimeConverter.ToDateTime(driverDate);
                 driver.DriverINF = GetPropertyOrDefault(properties, "DEVPKEY_Device_DriverInfPath");
                 LOG.Debug("Succeess");
                 return driver;

@@ -217,6 +217,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
                 }
 
                 string strDevicePaths = Commons.Utils.RegistryUtils.ReadValue<string>(key, "DevicePath");
+                key.Close();
                 // A missing DevicePath value makes Split throw; the exception is logged and passed
                 // on to the caller.
                 return strDevicePaths.Split(';');
@@ -256,6 +257,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
                     throw new Exception("Failed to open regsitery " + regPath);
                 }
                 string strDeviceDsc = Commons.Utils.RegistryUtils.ReadValue<string>(key, "DeviceDesc");
+                key.Close();
                 string strDeviceDscKey = "";
                 try
                 {
