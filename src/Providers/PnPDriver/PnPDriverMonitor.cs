@@ -51,7 +51,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
             // Anything that is not a PnPEntityModel, null included, is logged and ignored.
             switch (monitorMessage)
             {
-                // cast
                 case PnPEntityModel entityModel:
                     model = entityModel;
                     break;
@@ -68,7 +67,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
                 LOG.Info($"Got driver [{dataClass != null}]");
                 PnPDriverCommon.SaveRTEntry(dataClass);
             }
-            // Case 2
             else if ("timetriggered" == model.EventType)
             {
                 UpdateSnapshot();
@@ -119,12 +117,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
             // An empty device id yields null, and nothing is recorded.
             if (!string.IsNullOrEmpty(deviceId))
             {
-                //1 - Detected
                 if (model.EventType == "detected")
                 {
                     dataClass = this.GetDriverFromProperties(model.Message, deviceId);
                 }
-                //2 - Removed
                 else
                 {
                     dataClass = this.GetDriverFromPool(deviceId);
@@ -161,7 +157,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
             }
             else
             {
-                //2.3.1 - Search the copy of snapshot for item removed 
                 driver = PnPDriverCommon.BASELINE.Find(bl => bl.ID == deviceId);
                 if (driver != null)
                 {
@@ -176,7 +171,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         {
             var propsDict = new Dictionary<string, object>();
 
-            //2.1.1 - ManagementBaseObject to Dictionary
             foreach (string p in PnPDriverCommon.Properties)
             {
                 var tmpDict = PnPMonitorHelper.GetDeviceProperties(entity, p);
@@ -188,7 +182,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
             LOG.Info("Getting properties ...");
 
-            //2.1.2 - Transform proper values from dictionary
             if (propsDict != null && propsDict.Count > 0)
             {
                 var driverDate = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverDate");

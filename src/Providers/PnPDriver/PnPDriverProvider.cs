@@ -53,12 +53,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
             var newDriverList = new List<PnPDriverDataClass>();
 
-            //1 - Get snapshop data
             LOG.Debug("Getting snapshot");
             newDriverList.AddRange(PnPDriverCommon.GetDriverDataClass(query));
             LOG.Debug($"Found [{newDriverList.Count}] entreis from snapshot");
 
-            //2 - Get real time data
             var realtimeList = new List<PnPDriverDataClass>();
             // A failure reading the stored real-time records is logged, and the run goes on with
             // the query results alone.
@@ -73,10 +71,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
             LOG.Debug($"Found [{realtimeList.Count}] hot-plug entries");
 
-            //3 - Save snapshot as baseline
             PnPDriverCommon.SaveBaseLine(newDriverList);
 
-            //4 - Save delta records
             var collectDeltaOnly = Convert.ToBoolean(TaConfigurationFile.Instance.ReadBool($"providers.{Name}.collectDeltaOnly"));
 
             MergeAndCollectDataclasses<PnPDriverDataClass>(newDriverList, realtimeList, providerStateFile, dataClassCollector, collectDeltaOnly);
