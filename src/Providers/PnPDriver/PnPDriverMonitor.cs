@@ -47,16 +47,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         }
         public override void ProcessMessage(MonitorModel monitorMessage)
         {
-            PnPEntityModel model;
             // Anything that is not a PnPEntityModel, null included, is logged and ignored.
-            switch (monitorMessage)
+            if (!(monitorMessage is PnPEntityModel model))
             {
-                case PnPEntityModel entityModel:
-                    model = entityModel;
-                    break;
-                default:
-                    LOG.Debug("[" + monitorMessage?.GetType()?.Name + "] is not type of [" + typeof(PnPEntityModel).Name + "]. Skip ProcessMessage...!!");
-                    return;
+                LOG.Debug("[" + monitorMessage?.GetType()?.Name + "] is not type of [" + typeof(PnPEntityModel).Name + "]. Skip ProcessMessage...!!");
+                return;
             }
 
             // A non-null Message carries the device object and marks an add or remove event. A
@@ -89,7 +84,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
                 LOG.Info($"refreshing file {snapshotDirty}");
                 // forced comes from OnCompleted, so the final refresh writes even when the
                 // snapshot is not marked dirty.
-                if (forced | snapshotDirty)
+                if (forced || snapshotDirty)
                 {
                     // For example, a baseline of 40 records and 2 devices detected this run are
                     // saved as a 42-record baseline. The list is cleared only after the save
@@ -182,19 +177,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
             LOG.Info("Getting properties ...");
 
-            if (propsDict != null && propsDict.Count > 0)
+            if (propsDict.Count > 0)
             {
                 var driverDate = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverDate");
                 var driver = new PnPDriverDataClass()
                 {
-                    Description = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DeviceDesc") as string,
+                    Description = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DeviceDesc"),
                     DeviceID = deviceId,
-                    ProviderName = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverProvider") as string,
-                    Version = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverVersion") as string,
-                    DeviceClass = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_Class") as string,
-                    HardwareID = (this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_HardwareIds") as string).ToUpper(),
+                    ProviderName = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverProvider"),
+                    Version = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverVersion"),
+                    DeviceClass = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_Class"),
+                    HardwareID = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_HardwareIds").ToUpper(),
                     DriverDate = string.IsNullOrEmpty(driverDate) ? DateTime.MinValue : ManagementDateTimeConverter.ToDateTime(driverDate),
-                    DriverINF = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverInfPath") as string
+                    DriverINF = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverInfPath")
                 };
 
                 LOG.Debug("Succeess");

@@ -73,7 +73,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
             PnPDriverCommon.SaveBaseLine(newDriverList);
 
-            var collectDeltaOnly = Convert.ToBoolean(TaConfigurationFile.Instance.ReadBool($"providers.{Name}.collectDeltaOnly"));
+            var collectDeltaOnly = TaConfigurationFile.Instance.ReadBool($"providers.{Name}.collectDeltaOnly");
 
             MergeAndCollectDataclasses<PnPDriverDataClass>(newDriverList, realtimeList, providerStateFile, dataClassCollector, collectDeltaOnly);
         }

@@ -76,7 +76,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
             // a 150-character field reports 151, and the second call then fits.
             StringBuilder sb = new StringBuilder(100);
             var ret = INFUtil.SetupGetStringField(ref context, fieldNum, sb, sb.Capacity, out size);
-            if ((ulong)size > (ulong)sb.Capacity)
+            if (size > sb.Capacity)
             {
                 sb.Capacity = (int)size;
                 ret = INFUtil.SetupGetStringField(ref context, fieldNum, sb, sb.Capacity, out size);

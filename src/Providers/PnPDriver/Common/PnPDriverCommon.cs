@@ -46,8 +46,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
         {
             get
             {
-                var _currenthash = _filehelper.GetFileHash() ?? string.Empty;
-                return (_hash ?? string.Empty) != _currenthash;
+                var currentHash = _filehelper.GetFileHash() ?? string.Empty;
+                return (_hash ?? string.Empty) != currentHash;
             }
         }
 
@@ -64,13 +64,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
             {
                 try
                 {
-                    var o = JsonConvert.DeserializeObject<PnPDriverDataClass>(file);
-                    tmp.Add(o);
+                    tmp.Add(JsonConvert.DeserializeObject<PnPDriverDataClass>(file));
                 }
                 catch (Exception e)
                 {
                     LOG.Info($"skipping entry. Cause - {e.Message}");
-                    continue;
                 }
             }
             LOG.Debug($"#{tmp.Count} found");
@@ -99,14 +97,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
                         // Devices whose provider is missing, empty or the literal text "Null" are
                         // skipped and never enter the baseline, so they can never be reported as
                         // missing later.
-                        if (string.IsNullOrEmpty(Convert.ToString(provider)) || "Null".Equals(provider.ToString(), StringComparison.InvariantCultureIgnoreCase))
+                        if (string.IsNullOrEmpty(provider) || "Null".Equals(provider, StringComparison.InvariantCultureIgnoreCase))
                             continue;
                         var driver = new PnPDriverDataClass()
                         {
                             Detected = "detected",
                             Description = wmi.ReadString("Description"),
                             DeviceID = wmi.ReadString("DeviceID"),
-                            ProviderName = provider.ToString(),
+                            ProviderName = provider,
                             Version = wmi.ReadString("DriverVersion"),
                             DeviceClass = wmi.ReadString("DeviceClass"),
                             HardwareID = wmi.ReadString("HardwareID"),
@@ -139,7 +137,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
                                                 {
                                                     try
                                                     {
-                                                        driver.Version = infReader.GetStringValue("Version", "DriverVer", 2); ;
+                                                        driver.Version = infReader.GetStringValue("Version", "DriverVer", 2);
                                                     }
                                                     catch (Exception e)
                                                     { LOG.Error("Inf read failure for version " + e.Message); }
@@ -258,20 +256,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
                 }
                 string strDeviceDsc = Commons.Utils.RegistryUtils.ReadValue<string>(key, "DeviceDesc");
                 key.Close();
-                string strDeviceDscKey = "";
-                try
-                {
-                    // DeviceDesc is split on ';' and the part before it is split on ','; the
-                    // second comma-separated field, with '%' trimmed, is returned as the key into
-                    // the INF strings section. A value with no comma makes the [1] index throw,
-                    // which is rethrown to the caller.
-                    strDeviceDscKey = strDeviceDsc.Split(';')[0].Split(',')[1].Trim('%');
-                }
-                catch (Exception e)
-                {
-                    throw e;
-                }
-                return strDeviceDscKey;
+                // DeviceDesc is split on ';' and the part before it is split on ','; the
+                // second comma-separated field, with '%' trimmed, is returned as the key into
+                // the INF strings section. A value with no comma makes the [1] index throw,
+                // which is rethrown to the caller.
+                return strDeviceDsc.Split(';')[0].Split(',')[1].Trim('%');
             }
             catch (Exception e)
             {
