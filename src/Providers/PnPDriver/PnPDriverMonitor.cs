@@ -179,17 +179,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
             if (propsDict.Count > 0)
             {
-                var driverDate = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverDate");
+                var driverDate = this.GetPropertyOrDefault(propsDict, PnPDriverCommon.DriverDateKey);
                 var driver = new PnPDriverDataClass()
                 {
-                    Description = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DeviceDesc"),
+                    Description = this.GetPropertyOrDefault(propsDict, PnPDriverCommon.DescKey),
                     DeviceID = deviceId,
-                    ProviderName = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverProvider"),
-                    Version = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverVersion"),
-                    DeviceClass = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_Class"),
-                    HardwareID = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_HardwareIds").ToUpper(),
+                    ProviderName = this.GetPropertyOrDefault(propsDict, PnPDriverCommon.ProviderKey),
+                    Version = this.GetPropertyOrDefault(propsDict, PnPDriverCommon.VersionKey),
+                    DeviceClass = this.GetPropertyOrDefault(propsDict, PnPDriverCommon.ClassKey),
+                    HardwareID = this.GetPropertyOrDefault(propsDict, PnPDriverCommon.HardwareIDKey).ToUpper(),
                     DriverDate = string.IsNullOrEmpty(driverDate) ? DateTime.MinValue : ManagementDateTimeConverter.ToDateTime(driverDate),
-                    DriverINF = this.GetPropertyOrDefault(propsDict, "DEVPKEY_Device_DriverInfPath")
+                    DriverINF = this.GetPropertyOrDefault(propsDict, PnPDriverCommon.InfNameKey)
                 };
 
                 LOG.Debug("Succeess");
@@ -212,19 +212,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
                 switch (key)
                 {
-                    case "DEVPKEY_Device_DeviceDesc":
-                    case "DEVPKEY_Device_DriverProvider":
-                    case "DEVPKEY_Device_DriverVersion":
-                    case "DEVPKEY_Device_DriverInfPath":
-                    case "DEVPKEY_Device_DriverDate":
+                    case PnPDriverCommon.DescKey:
+                    case PnPDriverCommon.ProviderKey:
+                    case PnPDriverCommon.VersionKey:
+                    case PnPDriverCommon.InfNameKey:
+                    case PnPDriverCommon.DriverDateKey:
                         result = v.ToString() ?? string.Empty;
                         break;
                     // The device class is upper-cased; the other text properties are passed
                     // through unchanged.
-                    case "DEVPKEY_Device_Class":
+                    case PnPDriverCommon.ClassKey:
                         result = v.ToString()?.ToUpper() ?? string.Empty;
                         break;
-                    case "DEVPKEY_Device_HardwareIds":
+                    case PnPDriverCommon.HardwareIDKey:
                         // Hardware ids go through PnPMonitorHelper.GetDeviceHardwareId with false
                         // and are not converted with ToString.
                         result = PnPMonitorHelper.GetDeviceHardwareId(v, false);
