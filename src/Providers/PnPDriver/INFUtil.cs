@@ -1,7 +1,7 @@
 /*
  * Declares the constants and P/Invoke signatures for the four SetupAPI calls that SetupINFReader
  * makes. SetupOpenInfFile returns the handle that the other three calls take. SetupFindFirstLine
- * fills a CONTEXT, which SetupGetStringField then reads, so the find must come before the read.
+ * fills an INFCONTEXT, which SetupGetStringField then reads, so the find must come before the read.
  * Every import sets SetLastError, so a caller can read the Win32 code with
  * Marshal.GetLastWin32Error after a failed call. SetupOpenInfFile is bound to the wide-character
  * export with CharSet.Auto. The other string-taking imports declare no CharSet, so their section,
@@ -36,7 +36,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         /// fields are never read in managed code. Their order and types must match the native
         /// layout exactly, because changing them would corrupt the data the native calls exchange.
         /// </summary>
-        public struct CONTEXT
+        public struct INFCONTEXT
         {
             /// <summary>
             /// Inf is the handle of the opened file, and CurrentInf is the handle of the file that
@@ -62,7 +62,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         /// <param name="ReturnBufferSize">The len of the ReturnBuffer</param>
         /// <param name="RequiredSize">May be populated by this method, if it was small</param>
         [DllImport("setupapi.dll", EntryPoint = "SetupGetStringField", SetLastError = true)]
-        internal static extern int SetupGetStringField([MarshalAs(UnmanagedType.Struct)]ref CONTEXT context,
+        internal static extern int SetupGetStringField([MarshalAs(UnmanagedType.Struct)]ref INFCONTEXT context,
                                                   int fieldIndex, 
                                                   StringBuilder ReturnBuffer,
                                                   int ReturnBufferSize, 
@@ -107,6 +107,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
                                                       string Section, 
                                                       string Key, 
                                                 [MarshalAs(UnmanagedType.Struct)]
-                                                ref CONTEXT context);
+                                                ref INFCONTEXT context);
     }
 }

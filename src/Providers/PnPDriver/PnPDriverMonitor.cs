@@ -89,10 +89,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
                     // For example, a baseline of 40 records and 2 devices detected this run are
                     // saved as a 42-record baseline. The list is cleared only after the save
                     // succeeds, so a failed save keeps the records for the next attempt.
-                    var realtimeEvents = new List<PnPDriverDataClass>();
-                    realtimeEvents.AddRange(PnPDriverCommon.BASELINE);
-                    realtimeEvents.AddRange(_captured);
-                    PnPDriverCommon.SaveBaseLine(realtimeEvents);
+                    var newBaseline = new List<PnPDriverDataClass>();
+                    newBaseline.AddRange(PnPDriverCommon.BASELINE);
+                    newBaseline.AddRange(_captured);
+                    PnPDriverCommon.SaveBaseLine(newBaseline);
 
                     _captured.Clear();
                 }
@@ -143,7 +143,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         {
             // FindLast picks the most recent entry when a device was detected more than once this
             // run.
-            var driver = _captured.FindLast(csv => csv.ID == deviceId);
+            var driver = _captured.FindLast(captured => captured.ID == deviceId);
 
             if (driver != null)
             {

@@ -172,7 +172,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         {
             // Takes the most recent capture for the device. Removing it keeps the removed device
             // out of the next snapshot write.
-            PnPDriverDataClass driver = _captured.FindLast(csv => csv.ID == deviceId);
+            PnPDriverDataClass driver = _captured.FindLast(captured => captured.ID == deviceId);
             if (driver != null)
             {
                 _captured.Remove(driver);

@@ -18,7 +18,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         // Each section has a name and has several fields.
         // Each field is composed of columns of type string.
         // This class is wrapping the native setup INF APIs.
-        private uint error; // Error code set from SetupOpenInfFile
+        private uint errorLine; // Error line set from SetupOpenInfFile
         private string _infFilePath;
         private IntPtr _infHandle = INFUtil.INVALID_HANDLE;
 
@@ -28,7 +28,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
             _infFilePath = infFilePath;
             // 0x1 | 0x2 = 0x3 accepts both old NT style and Windows 4 style INF files. On a syntax
             // error the out parameter receives the failing line number.
-            _infHandle = INFUtil.SetupOpenInfFile(infFilePath, null, INFUtil.INF_OLDNT | INFUtil.INF_WIN4, out error);
+            _infHandle = INFUtil.SetupOpenInfFile(infFilePath, null, INFUtil.INF_OLDNT | INFUtil.INF_WIN4, out errorLine);
             if (_infHandle == INFUtil.INVALID_HANDLE) // error
             {
                 // SetLastError = true on the import is what lets GetLastWin32Error return the open
@@ -43,7 +43,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         /// </summary>
         public string GetStringValue(string section, string key, int fieldNum)
         {
-            INFUtil.CONTEXT context = new INFUtil.CONTEXT();
+            INFUtil.INFCONTEXT context = new INFUtil.INFCONTEXT();
             int ret = INFUtil.SetupFindFirstLine(_infHandle, section, key, ref context);
             if (ret == 0)
             {
@@ -99,7 +99,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         /// Passed by ref to native code, so the field order and types must match the native
         /// INFCONTEXT layout. Only the API fills these fields.
         /// </summary>
-        public struct CONTEXT      // Native INFCONTEXT
+        public struct INFCONTEXT
         {
             private IntPtr Inf;
             private IntPtr CurrentInf;
@@ -109,7 +109,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 
         [DllImport("setupapi.dll", EntryPoint = "SetupGetStringField", SetLastError = true)]
         internal static extern int SetupGetStringField
-                                  ([MarshalAs(UnmanagedType.Struct)] ref CONTEXT context,
+                                  ([MarshalAs(UnmanagedType.Struct)] ref INFCONTEXT context,
                                   int fieldIndex,
                                   StringBuilder ReturnBuffer, // If null is specified then RequiredSize specifies amount of buffer needed.
                                   int ReturnBufferSize,  // Size of ReturnBuffer. If passed in as 0 then must pass in null for ReterunBuffer.
@@ -132,6 +132,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         internal static extern int SetupFindFirstLine(IntPtr InfHandle,
                                                      string Section,
                                                      string Key,
-                                                     [MarshalAs(UnmanagedType.Struct)] ref CONTEXT context);
+                                                     [MarshalAs(UnmanagedType.Struct)] ref INFCONTEXT context);
     }
 }

@@ -21,11 +21,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
     class SetupINFReader : IDisposable
     {
         /// <summary>
-        /// The error variable.
-        /// It will be populated when we call <c>SetupOpenInfFile</c>.
-        /// A non zero value in this variable would indicate an error while loading the file.  
+        /// The line of the error that <c>SetupOpenInfFile</c> met while loading the file, if any.
         /// </summary>
-        uint error;
+        uint errorLine;
         /// <summary>
         /// Holds the file path of the .INF file.
         /// </summary>
@@ -44,7 +42,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
             this._infFilePath = infFilePath;
             // The two style flags are combined so the file opens in either old NT or Windows 4
             // style. The out argument is SetupOpenInfFile's ErrorLine parameter.
-            _infHandle = INFUtil.SetupOpenInfFile(infFilePath, null, INFUtil.INF_OLDNT | INFUtil.INF_WIN4, out error);
+            _infHandle = INFUtil.SetupOpenInfFile(infFilePath, null, INFUtil.INF_OLDNT | INFUtil.INF_WIN4, out errorLine);
             // SetupOpenInfFile signals failure with the -1 handle, not with zero. Because the
             // import sets SetLastError, GetLastWin32Error returns the code from that call.
             if (_infHandle == INFUtil.INVALID_HANDLE)
@@ -63,7 +61,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
         {
             // A fresh context is filled by SetupFindFirstLine with the position of the matching
             // line, and SetupGetStringField then reads from that position.
-            INFUtil.CONTEXT context = new INFUtil.CONTEXT();
+            INFUtil.INFCONTEXT context = new INFUtil.INFCONTEXT();
             // A zero result means no line with this key exists in the section. A null key is shown
             // as <null> in the message.
             if (INFUtil.SetupFindFirstLine(_infHandle, section, key, ref context) == 0)

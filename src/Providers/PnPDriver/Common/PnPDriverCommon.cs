@@ -57,22 +57,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver.Common
         /// </summary>
         public static List<PnPDriverDataClass> GetEvents(bool forCollection = true)
         {
-            var tmp = new List<PnPDriverDataClass>();
+            var events = new List<PnPDriverDataClass>();
             LOG.Info("Getting entries from files");
-            var files = _filehelper.GetEntries(forCollection);
-            foreach (var file in files ?? Enumerable.Empty<string>())
+            var entries = _filehelper.GetEntries(forCollection);
+            foreach (var entry in entries ?? Enumerable.Empty<string>())
             {
                 try
                 {
-                    tmp.Add(JsonConvert.DeserializeObject<PnPDriverDataClass>(file));
+                    events.Add(JsonConvert.DeserializeObject<PnPDriverDataClass>(entry));
                 }
                 catch (Exception e)
                 {
                     LOG.Info($"skipping entry. Cause - {e.Message}");
                 }
             }
-            LOG.Debug($"#{tmp.Count} found");
-            return tmp;
+            LOG.Debug($"#{events.Count} found");
+            return events;
         }
         /// <summary>
         /// DateTime.MinValue asks the collection to stamp every driver with the current time.
