@@ -8,7 +8,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.PnPDriver
 {
