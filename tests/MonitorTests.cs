@@ -44,8 +44,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
 
             Publish("detected", "N");
 
-            Assert.Equal(new[] { "detected N" }, Describe(ReadEntries()));
-            Assert.Equal(DateTime.MinValue, ReadEntries()[0].DriverDate);
+            var entries = ReadEntries();
+            Assert.Equal(new[] { "detected N" }, Describe(entries));
+            Assert.Equal(DateTime.MinValue, entries[0].DriverDate);
         }
 
         [Fact]
